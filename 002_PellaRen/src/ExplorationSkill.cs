@@ -73,7 +73,7 @@ namespace PellaRen
             if (player.GetSkills() == null)
                 return callerLimitedRadius;
 
-            float skillLevel = SkillRuntime.GetLevel(player, Instance.SkillType, applyModifiers: true);
+            float skillLevel = SkillRuntime.GetLevel(player, Instance.SkillType, signed: true);
             float pixelRingsAt100 = Mathf.Max(0f, settings != null ? settings.ExplorationBonusPixelRingsAt100.Value : 5f);
             float effect = BrivovelSkillSystem.GetSkillEffectMultiplier(Instance.SkillType);
 

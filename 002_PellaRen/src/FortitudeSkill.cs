@@ -36,7 +36,7 @@ namespace PellaRen
             if (skills == null)
                 return 0f;
 
-            float skillLevel = SkillRuntime.GetLevel(player, Instance.SkillType, applyModifiers: true);
+            float skillLevel = SkillRuntime.GetLevel(player, Instance.SkillType, signed: true);
             ExtraSkillsConfig settings = BesRuntime.Settings;
             float armorAt100 = settings != null ? settings.FortitudeArmorBonusAt100.Value : 10f;
             float effect = BrivovelSkillSystem.GetSkillEffectMultiplier(Instance.SkillType);

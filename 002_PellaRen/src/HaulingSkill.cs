@@ -58,7 +58,7 @@ namespace PellaRen
             if (skills == null)
                 return 0f;
 
-            float skillLevel = SkillRuntime.GetLevel(player, Instance.SkillType, applyModifiers: true);
+            float skillLevel = SkillRuntime.GetLevel(player, Instance.SkillType, signed: true);
             ExtraSkillsConfig settings = BesRuntime.Settings;
             float maxBonus = settings != null ? settings.HaulingCarryWeightBonusAt100.Value : 50f;
             float effect = BrivovelSkillSystem.GetSkillEffectMultiplier(Instance.SkillType);

@@ -7,7 +7,7 @@ using System.Runtime.CompilerServices;
 using BepInEx;
 using BepInEx.Logging;
 using HarmonyLib;
-using LitJson2;
+using LitJson;
 using UnityEngine;
 using Debug = UnityEngine.Debug;
 
