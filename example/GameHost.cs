@@ -56,6 +56,13 @@ namespace PellaRenExample
             return player;
         }
 
+        /// <summary>A new local player in place of the old one, as after a death or a new character.</summary>
+        public static Player RespawnPlayer()
+        {
+            if (Player != null) UnityEngine.Object.Destroy(Player.gameObject);
+            return Player = SpawnPlayer();
+        }
+
         /// <summary>Unloads the plug-in and takes the game's objects down with it.</summary>
         public static void Stop()
         {

@@ -48,3 +48,30 @@ namespace PellaRen.Tests
     [CollectionDefinition("Plugin")]
     public sealed class PluginCollection : ICollectionFixture<PluginFixture> { }
 }
+
+namespace PellaRen.Tests
+{
+    using System.Linq;
+    using BepInEx.Configuration;
+    using PellaRenExample;
+
+    /// <summary>What the tests share: settings back at their defaults and a new local player.</summary>
+    public static class World
+    {
+        public static Player Fresh()
+        {
+            foreach (ConfigEntryBase entry in BesRuntime.Instance.Config.Entries.ToArray())
+                entry.BoxedValue = entry.DefaultValue;
+            Player player = GameHost.RespawnPlayer();
+            UnityEngine.Time.Step(1f);
+            return player;
+        }
+
+        public static ConfigEntry<T> Setting<T>(string section, string key) =>
+            (ConfigEntry<T>)BesRuntime.Instance.Config.Entries.First(e => e.Section == section && e.Key == key);
+
+        public static string Console(string line) => PluginFixture.Capture(() => GameHost.RunConsoleLine(line)).Trim();
+
+        public static Skills.Skill Skill(Player player, int id) => player.GetSkills().GetSkill((Skills.SkillType)id);
+    }
+}
