@@ -1063,12 +1063,15 @@ public class Ship : MonoBehaviour
 
     public Speed GetSpeedSetting() => m_speed;
 
-    /// <summary>The wind's push on the sail: 0 straight into the wind, 1 with it behind or abeam.</summary>
+    /// <summary>
+    /// The wind's push on the sail: weaker off the beam, and none in the dead zone where the wind
+    /// comes from ahead (its direction against the heading between 0.75 and 0.8).
+    /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetWindAngleFactor()
     {
-        float dot = Vector3.Dot(EnvMan.instance.GetWindDir().normalized, transform.forward.normalized);
-        return Utils.LerpStep(-1f, 0f, dot);
+        float windDot = Vector3.Dot(EnvMan.instance.GetWindDir(), -transform.forward);
+        return Mathf.Lerp(0.7f, 1f, 1f - Mathf.Abs(windDot)) * (1f - Utils.LerpStep(0.75f, 0.8f, windDot));
     }
 
     /// <summary>One physics step: sail or paddle force along the heading, then the ship moves.</summary>

@@ -73,5 +73,34 @@ namespace PellaRen.Tests
         public static string Console(string line) => PluginFixture.Capture(() => GameHost.RunConsoleLine(line)).Trim();
 
         public static Skills.Skill Skill(Player player, int id) => player.GetSkills().GetSkill((Skills.SkillType)id);
+
+        /// <summary>All the XP a skill has gathered: each level reached cost one more than the last.</summary>
+        public static float Xp(Player player, int id)
+        {
+            Skills.Skill skill = Skill(player, id);
+            float level = skill.m_level;
+            return level + level * (level - 1f) / 2f + skill.m_accumulator;
+        }
+
+        /// <summary>Sets a level as a save would, then lets the plug-in's short caches run out.</summary>
+        public static void Level(Player player, int id, float level)
+        {
+            Skill(player, id).m_level = level;
+            UnityEngine.Time.Step(1f);
+        }
+
+        public static ItemDrop.ItemData Item(string name, float food = 0f, float eitr = 0f, float weight = 1f) =>
+            new ItemDrop.ItemData { m_shared = new ItemDrop.ItemData.SharedData { m_name = name, m_food = food, m_foodEitr = eitr, m_weight = weight } };
+
+        /// <summary>A new object with the given components, woken together as a prefab is.</summary>
+        public static UnityEngine.GameObject Spawn(string name, UnityEngine.Vector3 position, params System.Type[] components)
+        {
+            UnityEngine.GameObject go = new UnityEngine.GameObject(name);
+            go.SetActive(false);
+            go.transform.position = position;
+            foreach (System.Type type in components) go.AddComponent(type);
+            go.SetActive(true);
+            return go;
+        }
     }
 }
