@@ -978,12 +978,16 @@ public class Pickable : MonoBehaviour
 
     protected virtual void Awake() => m_nview = GetComponent<ZNetView>() ?? gameObject.AddComponent<ZNetView>();
 
-    /// <summary>Picks once: the amount, plus the bonus yield when the bonus roll succeeds, goes into the picker's inventory.</summary>
+    /// <summary>
+    /// Picks once: the amount goes into the picker's inventory, plus the bonus yield when the
+    /// bonus roll succeeds (its chance is m_maxLevelBonusChance at Farming 100, less below).
+    /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid character, bool repeat, bool alt)
     {
         if (m_picked) return false;
-        int amount = m_amount + (UnityEngine.Random.value < m_maxLevelBonusChance ? m_bonusYieldAmount : 0);
+        float farming = character != null && character.GetSkills() != null ? character.GetSkills().GetSkillLevel(Skills.SkillType.Farming) / 100f : 0f;
+        int amount = m_amount + (UnityEngine.Random.value < m_maxLevelBonusChance * Mathf.Clamp01(farming) ? m_bonusYieldAmount : 0);
         if (m_itemPrefab != null && character != null)
         {
             ItemDrop.ItemData item = m_itemPrefab.m_itemData.Clone();
@@ -1183,6 +1187,8 @@ public class CookingStation : MonoBehaviour
         public ItemDrop m_from;
         public ItemDrop m_to;
         public float m_cookTime = 10f;
+        /// <summary>How long a done item may stay on before it burns.</summary>
+        public float m_burnTime = 10f;
     }
 
     public enum Status { NotDone, Done, Burnt }
@@ -1197,7 +1203,7 @@ public class CookingStation : MonoBehaviour
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
     public List<Slot> m_slots = new List<Slot>();
     public int m_slotCount = 3;
-    public ItemDrop m_overCookedItem;
+    private float m_sinceUpdate;
 
     /// <summary>Puts the first raw item the user carries that this station can cook onto a free slot.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -1215,15 +1221,27 @@ public class CookingStation : MonoBehaviour
         return false;
     }
 
-    /// <summary>One second of cooking: each item is done at its cook time and burnt at twice that.</summary>
+    /// <summary>The station cooks once a second of game time.</summary>
+    private void Update()
+    {
+        m_sinceUpdate += Time.deltaTime;
+        while (m_sinceUpdate >= 1f)
+        {
+            m_sinceUpdate -= 1f;
+            UpdateCooking();
+        }
+    }
+
+    /// <summary>One second of cooking: an item is done at its cook time and burnt once its burn time has passed too.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateCooking()
     {
         foreach (Slot slot in m_slots)
         {
             slot.m_time += 1f;
-            if (slot.m_time > slot.m_conversion.m_cookTime * 2f) slot.m_status = Status.Burnt;
-            else if (slot.m_time > slot.m_conversion.m_cookTime) slot.m_status = Status.Done;
+            ItemConversion c = slot.m_conversion;
+            if (slot.m_time >= c.m_cookTime + c.m_burnTime) slot.m_status = Status.Burnt;
+            else if (slot.m_time >= c.m_cookTime) slot.m_status = Status.Done;
         }
     }
 }
