@@ -305,11 +305,12 @@ public class UITooltip : MonoBehaviour
     {
         if (m_tooltip == null)
         {
-            m_tooltip = new GameObject("Tooltip", typeof(RectTransform));
+            m_tooltip = new GameObject("Tooltip", typeof(RectTransform), typeof(Image));
             RectTransform frame = (RectTransform)m_tooltip.transform;
             frame.sizeDelta = new Vector2(300f, 120f);
             GameObject text = new GameObject("Text", typeof(RectTransform), typeof(TextMeshProUGUI));
             text.transform.SetParent(frame, false);
+            ((RectTransform)text.transform).sizeDelta = new Vector2(260f, 40f);
         }
         m_current = this;
         m_tooltip.SetActive(true);
