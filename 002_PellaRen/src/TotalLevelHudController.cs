@@ -222,9 +222,11 @@ namespace PellaRen
             if(cfg!=null&&_root!=null&&(_dragging||_scaling)){
                 // Position and scale are written to config only after a real move or scale, not on
                 // a plain click.
-                cfg.TotalHudPositionX.Value=_root.anchoredPosition.x;
-                cfg.TotalHudPositionY.Value=_root.anchoredPosition.y;
-                cfg.TotalHudScale.Value=_root.localScale.x;
+                // Read before writing: each write re-applies the layout from the config.
+                Vector2 position=_root.anchoredPosition;float scale=_root.localScale.x;
+                cfg.TotalHudPositionX.Value=position.x;
+                cfg.TotalHudPositionY.Value=position.y;
+                cfg.TotalHudScale.Value=scale;
                 // A failed config save must not break input handling; the values stay in memory.
                 try{BesRuntime.Instance.Config.Save();}catch{}
             }
