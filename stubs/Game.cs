@@ -60,7 +60,6 @@ public class ZPackage
     public int ReadInt() => (int)_items[_read++];
     public float ReadSingle() => (float)_items[_read++];
     public string ReadString() => (string)_items[_read++];
-    public void SetPos(int pos) => _read = pos;
 }
 
 public class ZDO
@@ -241,14 +240,7 @@ public class Terminal : MonoBehaviour
         public string this[int i] => Args[i];
     }
 
-    /// <summary>The lines the terminal has written, oldest first.</summary>
-    public readonly List<string> m_chatBuffer = new List<string>();
-
-    public void AddString(string text)
-    {
-        m_chatBuffer.Add(text);
-        System.Console.WriteLine(text);
-    }
+    public void AddString(string text) => System.Console.WriteLine(text);
 
     /// <summary>Runs a typed line: its first word names the command, the words are its arguments.</summary>
     public void TryRunCommand(string text)
@@ -859,14 +851,12 @@ public class Projectile : MonoBehaviour
 {
     public Character m_owner;
     public Vector3 m_vel;
-    public HitData m_originalHitData;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo)
     {
         m_owner = owner;
         m_vel = velocity;
-        m_originalHitData = hitData;
     }
 }
 

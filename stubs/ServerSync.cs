@@ -33,9 +33,6 @@ namespace ServerSync
         public IReadOnlyList<OwnConfigEntryBase> Entries => _entries;
         public OwnConfigEntryBase LockingEntry { get; private set; }
 
-        /// <summary>True only while a server owns the settings; with no connection this stays false.</summary>
-        public bool IsLocked => false;
-
         public SyncedConfigEntry<T> AddConfigEntry<T>(ConfigEntry<T> configEntry)
         {
             foreach (OwnConfigEntryBase e in _entries)

@@ -296,20 +296,17 @@ namespace UnityEngine
             _pixels[y * width + x] = color;
         }
 
-        public Color GetPixel(int x, int y) => _pixels[y * width + x];
-
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { if (makeNoLongerReadable) _readable = false; }
     }
 
     public sealed class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f)
         {
             if (texture == null) throw new ArgumentNullException(nameof(texture));
-            return new Sprite { texture = texture, rect = rect };
+            return new Sprite { texture = texture };
         }
     }
 
@@ -381,7 +378,6 @@ namespace UnityEngine
         private static System.Random s_random = new System.Random(0);
         public static void InitState(int seed) => s_random = new System.Random(seed);
         public static float value => (float)s_random.NextDouble();
-        public static float Range(float minInclusive, float maxInclusive) => minInclusive + value * (maxInclusive - minInclusive);
 
         public static Vector3 insideUnitSphere
         {
