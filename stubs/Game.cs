@@ -509,7 +509,6 @@ public class HitData
     public bool m_secondary;
     public float m_pushForce;
     public Vector3 m_dir;
-    public Vector3 m_point;
     private Character m_attacker;
 
     public void SetAttacker(Character attacker) => m_attacker = attacker;
