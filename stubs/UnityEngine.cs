@@ -86,8 +86,6 @@ namespace UnityEngine
         internal readonly List<Component> m_components = new List<Component>();
         private bool _active = true;
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
