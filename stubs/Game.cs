@@ -71,6 +71,14 @@ public class ZDO
     public void Set(int hash, long value) => _longs[hash] = value;
     public float GetFloat(int hash, float defaultValue = 0f) => _floats.TryGetValue(hash, out float v) ? v : defaultValue;
     public long GetLong(int hash, long defaultValue = 0) => _longs.TryGetValue(hash, out long v) ? v : defaultValue;
+
+    internal ZDO Copy()
+    {
+        ZDO copy = new ZDO();
+        foreach (KeyValuePair<int, float> pair in _floats) copy._floats[pair.Key] = pair.Value;
+        foreach (KeyValuePair<int, long> pair in _longs) copy._longs[pair.Key] = pair.Value;
+        return copy;
+    }
 }
 
 public static class ZDOVars
@@ -81,7 +89,9 @@ public static class ZDOVars
 
 public class ZNetView : MonoBehaviour
 {
-    private readonly ZDO _zdo = new ZDO();
+    private ZDO _zdo = new ZDO();
+    /// <summary>A copy of a prefab wakes with a record of its own, holding the prefab's data.</summary>
+    private void Awake() => _zdo = _zdo.Copy();
     public ZDO GetZDO() => _zdo;
     public bool IsValid() => true;
     public bool IsOwner() => true;
@@ -556,6 +566,7 @@ public class Character : MonoBehaviour
     public SEMan GetSEMan() => m_seman;
     public float GetHealth() => m_health;
     public virtual float GetStamina() => m_stamina;
+    public virtual void UseStamina(float v) => m_stamina = Mathf.Max(0f, m_stamina - v);
     public virtual float GetMaxStamina() => 100f;
     public virtual float GetEitr() => m_eitr;
     public Vector3 GetLookDir() => m_lookDir;
@@ -609,7 +620,7 @@ public class Humanoid : Character
     public bool BlockAttack(HitData hit, Character attacker)
     {
         if (m_stamina < m_blockStaminaDrain) return false;
-        m_stamina -= m_blockStaminaDrain;
+        UseStamina(m_blockStaminaDrain);
         return true;
     }
 }
@@ -716,6 +727,7 @@ public class Player : Humanoid
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_UseStamina(long sender, float v) => m_stamina = Mathf.Max(0f, m_stamina - v);
+    public override void UseStamina(float v) => RPC_UseStamina(0L, v);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_UseEitr(long sender, float v) => m_eitr = Mathf.Max(0f, m_eitr - v);
@@ -746,6 +758,8 @@ public class Player : Humanoid
     {
         pkg.Write(m_customData.Count);
         foreach (KeyValuePair<string, string> pair in m_customData) { pkg.Write(pair.Key); pkg.Write(pair.Value); }
+        pkg.Write(m_knownBiome.Count);
+        foreach (Heightmap.Biome biome in m_knownBiome) pkg.Write((int)biome);
         m_skills.Save(pkg);
     }
 
@@ -755,6 +769,9 @@ public class Player : Humanoid
         m_customData.Clear();
         int count = pkg.ReadInt();
         for (int i = 0; i < count; i++) m_customData[pkg.ReadString()] = pkg.ReadString();
+        m_knownBiome.Clear();
+        count = pkg.ReadInt();
+        for (int i = 0; i < count; i++) m_knownBiome.Add((Heightmap.Biome)pkg.ReadInt());
         m_skills.Load(pkg);
     }
 }
