@@ -153,7 +153,7 @@ public class EnvMan : MonoBehaviour
 public class Heightmap : MonoBehaviour
 {
     [Flags]
-    public enum Biome { None = 0, Meadows = 1, Swamp = 2, Mountain = 4, BlackForest = 8, Plains = 16, AshLands = 32, DeepNorth = 64, Ocean = 256, Mistlands = 512 }
+    public enum Biome { Meadows = 1 }
 }
 
 public class Localization
@@ -207,7 +207,7 @@ public class FejdStartup : MonoBehaviour
 
 public class MessageHud : MonoBehaviour
 {
-    public enum MessageType { TopLeft = 1, Center = 2 }
+    public enum MessageType { TopLeft = 1 }
 }
 
 public class Terminal : MonoBehaviour
@@ -218,14 +218,10 @@ public class Terminal : MonoBehaviour
 
     public class ConsoleCommand
     {
-        public readonly string Command;
-        public readonly string Description;
         private readonly ConsoleEvent _action;
 
         public ConsoleCommand(string command, string description, ConsoleEvent action)
         {
-            Command = command;
-            Description = description;
             _action = action;
             commands[command] = this;
         }
@@ -236,12 +232,10 @@ public class Terminal : MonoBehaviour
     public class ConsoleEventArgs
     {
         public string[] Args;
-        public string FullLine;
         public Terminal Context;
 
         public ConsoleEventArgs(string line, Terminal context)
         {
-            FullLine = line;
             Args = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             Context = context;
         }
@@ -299,7 +293,6 @@ public class UITooltip : MonoBehaviour
     public static UITooltip m_current;
     public static GameObject m_tooltip;
     public string m_text = "";
-    public string m_topic = "";
 
     /// <summary>Opens the shared tooltip frame (with its "Text" child) and shows this element's text.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -494,7 +487,7 @@ public class Skills : MonoBehaviour
 
 public class HitData
 {
-    public enum HitType { Undefined, EnemyHit, PlayerHit, Fall, Drowning, Burning, Freezing, Poisoned, Water, Smoke, EdgeOfWorld, Impact, Cart, Tree, Self, Structural, Turret, Boat, Stalagtite, Catapult }
+    public enum HitType { Undefined, EnemyHit, Fall, Drowning, EdgeOfWorld, Self, Boat }
 
     public class DamageTypes
     {
@@ -528,9 +521,6 @@ public class HitData
 
 public class SEMan
 {
-    private readonly Character m_character;
-    public SEMan(Character character) { m_character = character; }
-
     // No status effects are modelled, so each multiplier passes through unchanged.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ModifyHealthRegen(ref float regenMultiplier) { }
@@ -560,7 +550,7 @@ public class Character : MonoBehaviour
     public bool m_staggering;
     protected SEMan m_seman;
 
-    protected virtual void Awake() => m_seman = new SEMan(this);
+    protected virtual void Awake() => m_seman = new SEMan();
 
     public virtual Skills GetSkills() => null;
     public SEMan GetSEMan() => m_seman;
@@ -780,7 +770,7 @@ public class ItemDrop : MonoBehaviour
 {
     public class ItemData
     {
-        public enum ItemType { None, Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Ammo, Customization, Legs, Hands, Trophy, TwoHandedWeapon, Torch, Misc, Shoulder, Utility, Tool, Attach_Atgeir, Fish, TwoHandedWeaponLeft, AmmoNonEquip }
+        public enum ItemType { Material, OneHandedWeapon, Bow, Shield, Helmet, Chest, Ammo, Legs, TwoHandedWeapon, Shoulder, TwoHandedWeaponLeft, AmmoNonEquip }
 
         public class SharedData
         {
@@ -793,13 +783,11 @@ public class ItemDrop : MonoBehaviour
             public float m_foodStamina;
             public float m_foodEitr;
             public Skills.SkillType m_skillType = Skills.SkillType.Swords;
-            public Attack m_attack = new Attack();
             public Attack m_secondaryAttack = new Attack();
         }
 
         public SharedData m_shared = new SharedData();
         public int m_stack = 1;
-        public int m_quality = 1;
         public bool m_equipped;
         public GameObject m_dropPrefab;
 
@@ -865,13 +853,11 @@ public class Attack
 
 public class Projectile : MonoBehaviour
 {
-    public Character m_owner;
     public Vector3 m_vel;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo)
     {
-        m_owner = owner;
         m_vel = velocity;
     }
 }
@@ -1070,7 +1056,6 @@ public class Ship : MonoBehaviour
     public Speed m_speed;
     public float m_rudder;
     public Vector3 m_velocity;
-    public float m_health = 500f;
 
     public Speed GetSpeedSetting() => m_speed;
 

@@ -17,16 +17,14 @@ namespace ServerSync
 
         public ConfigEntry<T> SourceConfig { get; }
         public override ConfigEntryBase BaseConfig => SourceConfig;
-        public T Value { get => SourceConfig.Value; set => SourceConfig.Value = value; }
     }
 
     public class ConfigSync
     {
         private readonly List<OwnConfigEntryBase> _entries = new List<OwnConfigEntryBase>();
 
-        public ConfigSync(string name) { Name = name; }
+        public ConfigSync(string name) { }
 
-        public string Name { get; }
         public string DisplayName { get; set; }
         public string CurrentVersion { get; set; }
         public string MinimumRequiredVersion { get; set; }

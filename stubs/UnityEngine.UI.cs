@@ -12,11 +12,10 @@ namespace UnityEngine.UI
 
     public class Image : Graphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
-        public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
-        public enum OriginHorizontal { Left, Right }
+        public enum Type { Filled = 3 }
+        public enum FillMethod { Horizontal = 0 }
+        public enum OriginHorizontal { Left = 0 }
 
-        public Sprite sprite { get; set; }
         public Type type { get; set; }
         public FillMethod fillMethod { get; set; }
         public int fillOrigin { get; set; }
@@ -28,7 +27,7 @@ namespace UnityEngine.EventSystems
 {
     public class PointerEventData
     {
-        public enum InputButton { Left, Right, Middle }
+        public enum InputButton { Left = 0 }
         public InputButton button { get; set; }
         public Vector2 position { get; set; }
     }

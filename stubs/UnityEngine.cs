@@ -231,7 +231,7 @@ namespace UnityEngine
         public Vector3 forward { get; set; } = new Vector3(0f, 0f, 1f);
         public int childCount => m_children.Count;
         public Transform GetChild(int index) => m_children[index];
-        public Transform parent { get => m_parent; set => SetParent(value, true); }
+        public Transform parent => m_parent;
 
         public void SetParent(Transform parent, bool worldPositionStays)
         {
@@ -458,7 +458,7 @@ namespace UnityEngine
 
     public struct Quaternion
     {
-        public float x, y, z, w;
+        public float w;
         public static Quaternion identity => new Quaternion { w = 1f };
     }
 

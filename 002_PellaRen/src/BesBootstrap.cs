@@ -5,9 +5,8 @@ using ServerSync;
 namespace PellaRen
 {
     /// <summary>
-    /// The plug-in's start and stop, in the order 001's Launch.Awake used: Harmony, settings,
-    /// translations, patches, assets, the eight skills, their assets, then the compatibility
-    /// warm-ups.
+    /// The plug-in's start and stop. It starts in this order: Harmony, settings, translations,
+    /// patches, assets, the eight skills, their assets, then the compatibility warm-ups.
     /// </summary>
     internal static class BesBootstrap
     {

@@ -33,12 +33,5 @@ namespace PellaRen
     {
         public int? Order;
         public bool? IsAdvanced;
-        public bool? Browsable;
-        public string Category;
-        public string DispName;
-        public bool? ReadOnly;
-        public bool? HideDefaultButton;
-        public bool? HideSettingName;
-        public object DefaultValue;
     }
 }

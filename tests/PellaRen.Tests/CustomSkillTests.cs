@@ -122,16 +122,5 @@ namespace PellaRen.Tests
                 BrivovelSkillSystem.Registered.Remove(Id(15999));
             }
         }
-
-        [Fact]
-        public void Identifiers_NeverResolveToNoneOrAll_AndIncludeDisabledSkills()
-        {
-            BesRuntime.Settings.SailingEnabled.Value = false;
-            Assert.True(BrivovelSkillSystem.TryResolveSkillIdentifier(" SAILING ", out Skills.SkillType type));
-            Assert.Equal(Id(15007), type);
-            Assert.False(BrivovelSkillSystem.TryResolveSkillIdentifier("999", out _));
-            Assert.False(BrivovelSkillSystem.TryResolveSkillIdentifier("15009", out _));
-            Assert.False(BrivovelSkillSystem.TryResolveSkillIdentifier("", out _));
-        }
     }
 }

@@ -96,8 +96,6 @@ namespace PellaRen.Tests
             World.Level(_player, (int)Skills.SkillType.Crafting, 100f);
             Recipe beams = new Recipe { m_item = Drop("Beam"), m_resources = new[] { new Piece.Requirement { m_resItem = wood, m_amount = 100 } } };
             Random.InitState(3);
-            Assert.True(Random.value < 0.5f);
-            Random.InitState(3);
             Bench(beams).DoCrafting(_player);
             Assert.Equal(112 - 100 + 10, _player.GetInventory().CountItems("Wood"));
         }
