@@ -1143,8 +1143,8 @@ public class Tameable : MonoBehaviour
     }
 
     public float GetRemainingTime() => m_nview.GetZDO().GetFloat(ZDOVars.s_tameTimeLeft, m_tamingTime);
-    /// <summary>Taming progress from 0 (wild) to 1 (tame).</summary>
-    public float GetTameness() => 1f - Mathf.Clamp01(GetRemainingTime() / m_tamingTime);
+    /// <summary>Taming progress in whole percent, from 0 (wild) to 100 (tame).</summary>
+    public int GetTameness() => (int)(100f * (1f - Mathf.Clamp01(GetRemainingTime() / m_tamingTime)));
 
     public void DecreaseRemainingTime(float time)
     {

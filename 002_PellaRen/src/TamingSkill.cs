@@ -93,9 +93,10 @@ namespace PellaRen
                 if (value == null) return false;
                 tameness = Convert.ToSingle(value);
                 if (float.IsNaN(tameness) || float.IsInfinity(tameness)) return false;
-                // Values above 1 and up to 100 are read as percentages. For example, 45 becomes
-                // 0.45. Anything else is clamped to 0..1.
-                if (tameness > 1.0001f && tameness <= 100f) tameness *= 0.01f;
+                // Whole numbers (the game's 0..100 reading) and values above 1 and up to 100 are
+                // read as percentages. For example, 45 becomes 0.45 and 1 becomes 0.01. Anything
+                // else is clamped to 0..1.
+                if (value is int || (tameness > 1.0001f && tameness <= 100f)) tameness *= 0.01f;
                 tameness = Mathf.Clamp01(tameness);
                 return true;
             }

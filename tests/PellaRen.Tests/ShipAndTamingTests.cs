@@ -83,9 +83,9 @@ namespace PellaRen.Tests
         public void Taming_PaysForProgressTameAndBreeding_AndItsLevelShortensTheTime()
         {
             Tameable boar = Creature(new Vector3(5f, 0f, 0f));
-            boar.TamingUpdate();
-            boar.TamingUpdate();
-            Assert.Equal(6f / 1800f * 15f, World.Xp(_player, 15008), 4);
+            for (int i = 0; i < 7; i++) boar.TamingUpdate();
+            // Seven ticks of 3 s out of 1800 s read as 1 percent.
+            Assert.Equal(0.01f * 15f, World.Xp(_player, 15008), 4);
 
             boar.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_tameTimeLeft, 2f);
             boar.TamingUpdate();
