@@ -22,7 +22,7 @@ public sealed class ArcanaSkill : BaseSkill
     {
         if (p == null || !BrivovelSkillSystem.IsSkillEnabled(Instance.SkillType)) return 0f;
         ExtraSkillsConfig settings = BesRuntime.Settings;
-        float maxBonus = settings != null ? settings.ArcanaEitrBonusAt100.Value : 10f;
+        float maxBonus = settings != null ? settings.ArcanaEitrBonusAt100.Value : ExtraSkillsConfig.DefaultArcanaEitrBonusAt100;
         return SkillRuntime.SignedFactor(p, Instance.SkillType) * maxBonus * BrivovelSkillSystem.GetSkillEffectMultiplier(Instance.SkillType);
     }
 
@@ -37,8 +37,8 @@ public sealed class ArcanaSkill : BaseSkill
             ExtraSkillsConfig settings = BesRuntime.Settings;
             // Example with defaults: food eitr 40 * 0.02 = 0.8 XP. Any food eitr above 100 hits
             // the 2 XP cap.
-            float raw = item.m_shared.m_foodEitr * (settings != null ? settings.ArcanaFoodXpPerEitr.Value : 0.02f);
-            raw = Mathf.Min(raw, settings != null ? settings.ArcanaMaxFoodXpPerEat.Value : 2f);
+            float raw = item.m_shared.m_foodEitr * (settings != null ? settings.ArcanaFoodXpPerEitr.Value : ExtraSkillsConfig.DefaultArcanaFoodXpPerEitr);
+            raw = Mathf.Min(raw, settings != null ? settings.ArcanaMaxFoodXpPerEat.Value : ExtraSkillsConfig.DefaultArcanaMaxFoodXpPerEat);
             SkillXpRouter.Raise(__instance, ArcanaSkill.Instance.SkillType, raw, "Arcana food");
         }
     }
@@ -62,8 +62,8 @@ public sealed class ArcanaSkill : BaseSkill
             float spent = Mathf.Max(0f, __state - __instance.GetEitr());
             if (spent <= 0f) return;
             ExtraSkillsConfig settings = BesRuntime.Settings;
-            float raw = spent * (settings != null ? settings.ArcanaXpPerEitrSpent.Value : 0.02f);
-            raw = Mathf.Min(raw, settings != null ? settings.ArcanaMaxXpPerSpendEvent.Value : 2f);
+            float raw = spent * (settings != null ? settings.ArcanaXpPerEitrSpent.Value : ExtraSkillsConfig.DefaultArcanaXpPerEitrSpent);
+            raw = Mathf.Min(raw, settings != null ? settings.ArcanaMaxXpPerSpendEvent.Value : ExtraSkillsConfig.DefaultArcanaMaxXpPerSpendEvent);
             SkillXpRouter.Raise(__instance, ArcanaSkill.Instance.SkillType, raw, "Arcana spend");
         }
     }

@@ -42,7 +42,7 @@ namespace PellaRen
                 return 0f;
 
             ExtraSkillsConfig settings = BesRuntime.Settings;
-            float atOneHundred = settings != null ? settings.EnduranceStaminaBonusAt100.Value : 20f;
+            float atOneHundred = settings != null ? settings.EnduranceStaminaBonusAt100.Value : ExtraSkillsConfig.DefaultEnduranceStaminaBonusAt100;
             return SkillRuntime.SignedFactor(p, Instance.SkillType)
                  * atOneHundred
                  * BrivovelSkillSystem.GetSkillEffectMultiplier(Instance.SkillType);

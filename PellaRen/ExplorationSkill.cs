@@ -62,7 +62,7 @@ namespace PellaRen
         private static float GetExploreRadiusFor(Player player, Minimap minimap, float callerRadius)
         {
             ExtraSkillsConfig settings = BesRuntime.Settings;
-            float baseRadius = Mathf.Max(0f, settings != null ? settings.ExplorationBaseRadius.Value : 100f);
+            float baseRadius = Mathf.Max(0f, settings != null ? settings.ExplorationBaseRadius.Value : ExtraSkillsConfig.DefaultExplorationBaseRadius);
             // The caller's radius is raised to the base radius but never lowered. A caller radius
             // of 50 with base 100 becomes 100, and 150 stays 150.
             float callerLimitedRadius = Mathf.Max(Mathf.Max(0f, callerRadius), baseRadius);
@@ -74,7 +74,7 @@ namespace PellaRen
                 return callerLimitedRadius;
 
             float skillLevel = SkillRuntime.GetLevel(player, Instance.SkillType, signed: true);
-            float pixelRingsAt100 = Mathf.Max(0f, settings != null ? settings.ExplorationBonusPixelRingsAt100.Value : 5f);
+            float pixelRingsAt100 = Mathf.Max(0f, settings != null ? settings.ExplorationBonusPixelRingsAt100.Value : ExtraSkillsConfig.DefaultExplorationBonusPixelRingsAt100);
             float effect = BrivovelSkillSystem.GetSkillEffectMultiplier(Instance.SkillType);
 
             // Round to whole map pixels. Level 0 adds nothing; by default level 100
@@ -114,8 +114,8 @@ namespace PellaRen
                 return;
 
             ExtraSkillsConfig settings = BesRuntime.Settings;
-            float perPixel = Mathf.Max(0f, settings != null ? settings.ExplorationXpPerNewPixel.Value : 0.06f);
-            float maxPerPass = Mathf.Max(0f, settings != null ? settings.ExplorationMaxPixelXpPerPass.Value : 1f);
+            float perPixel = Mathf.Max(0f, settings != null ? settings.ExplorationXpPerNewPixel.Value : ExtraSkillsConfig.DefaultExplorationXpPerNewPixel);
+            float maxPerPass = Mathf.Max(0f, settings != null ? settings.ExplorationMaxPixelXpPerPass.Value : ExtraSkillsConfig.DefaultExplorationMaxPixelXpPerPass);
             // The XP for one pass is capped. With the defaults, 10 new pixels give 0.6 XP, and 20
             // give 1.2, capped to 1.
             float rawXp = Mathf.Min(newPixels * perPixel, maxPerPass);
@@ -298,8 +298,8 @@ namespace PellaRen
                         return;
 
                     ExtraSkillsConfig settings = BesRuntime.Settings;
-                    float kiaiXp = settings != null ? settings.ExplorationBiomeDiscoveryXp.Value : 1.5f;
-                    Award(__instance, Mathf.Max(0f, kiaiXp));
+                    float discoveryXp = settings != null ? settings.ExplorationBiomeDiscoveryXp.Value : ExtraSkillsConfig.DefaultExplorationBiomeDiscoveryXp;
+                    Award(__instance, Mathf.Max(0f, discoveryXp));
                 }
             }
 
@@ -319,8 +319,8 @@ namespace PellaRen
                         return;
 
                     ExtraSkillsConfig settings = BesRuntime.Settings;
-                    float kiaiXp = settings != null ? settings.ExplorationLocationDiscoveryXp.Value : 0.75f;
-                    Award(__instance, Mathf.Max(0f, kiaiXp));
+                    float discoveryXp = settings != null ? settings.ExplorationLocationDiscoveryXp.Value : ExtraSkillsConfig.DefaultExplorationLocationDiscoveryXp;
+                    Award(__instance, Mathf.Max(0f, discoveryXp));
                 }
             }
         }

@@ -439,9 +439,9 @@ namespace PellaRen
             SailingAwardDistance = SyncedRange("16 - BES - Sailing", "Award Distance", 25f, 1f, 1000f, "Distance batched before awarding XP.", 660, true);
             SailingSteeringBonusAt100 = SyncedRange("16 - BES - Sailing", "Steering Response At 100", 0.10f, 0f, 1f, "+10% default; signed with NegativeSkills.", 650);
             SailingAccelerationBonusAt100 = SyncedRange("16 - BES - Sailing", "Acceleration At 100", 0.05f, 0f, 1f, "+5% propulsion response at skill 100.", 640);
-            SailingTopSpeedBonusAt100 = SyncedRange("16 - BES - Sailing", "Top Speed Bonus At 100", 0f, 0f, 1f, "Additional sail-force/top-speed layer for the active helmsman. Default 0% to preserve the previous BES balance; server owners can opt in. Signed with NegativeSkills.", 630);
+            SailingTopSpeedBonusAt100 = SyncedRange("16 - BES - Sailing", "Top Speed Bonus At 100", DefaultSailingTopSpeedBonusAt100, 0f, 1f, "Additional sail-force/top-speed layer for the active helmsman. Default 0% to preserve the previous BES balance; server owners can opt in. Signed with NegativeSkills.", 630);
             // Capped at 0.95, so collision damage can never be reduced all the way to zero.
-            SailingCollisionDamageReductionAt100 = SyncedRange("16 - BES - Sailing", "Collision Damage Reduction At 100", 0.20f, 0f, 0.95f, "Reduces ship collision and water-impact damage while this player is the helmsman. Default 20% at skill 100.", 620);
+            SailingCollisionDamageReductionAt100 = SyncedRange("16 - BES - Sailing", "Collision Damage Reduction At 100", DefaultSailingCollisionDamageReductionAt100, 0f, 0.95f, "Reduces ship collision and water-impact damage while this player is the helmsman. Default 20% at skill 100.", 620);
             // Blends from the vanilla wind-dot edges of 0.75 and 0.80 toward the level-100 values
             // below as the skill rises.
             SailingHeadwindAssistEnabled = Synced("16 - BES - Sailing", "Headwind Assist", true, "Narrow the vanilla dead-headwind zone as Sailing rises. Uses the vanilla 0.75/0.80 wind-dot edge and interpolates toward the configured level-100 thresholds.", 610);

@@ -38,7 +38,7 @@ namespace PellaRen
 
             float skillLevel = SkillRuntime.GetLevel(player, Instance.SkillType, signed: true);
             ExtraSkillsConfig settings = BesRuntime.Settings;
-            float armorAt100 = settings != null ? settings.FortitudeArmorBonusAt100.Value : 10f;
+            float armorAt100 = settings != null ? settings.FortitudeArmorBonusAt100.Value : ExtraSkillsConfig.DefaultFortitudeArmorBonusAt100;
             float effect = BrivovelSkillSystem.GetSkillEffectMultiplier(Instance.SkillType);
 
             return (skillLevel / 100f) * Mathf.Max(0f, armorAt100) * effect;
@@ -77,8 +77,8 @@ namespace PellaRen
             if (hit == null)
                 return 0f;
 
-            float environmentalMultiplier = settings != null ? settings.FortitudeEnvironmentalXpMultiplier.Value : 0.25f;
-            float selfOrFallMultiplier = settings != null ? settings.FortitudeSelfAndFallXpMultiplier.Value : 0f;
+            float environmentalMultiplier = settings != null ? settings.FortitudeEnvironmentalXpMultiplier.Value : ExtraSkillsConfig.DefaultFortitudeEnvironmentalXpMultiplier;
+            float selfOrFallMultiplier = settings != null ? settings.FortitudeSelfAndFallXpMultiplier.Value : ExtraSkillsConfig.DefaultFortitudeSelfAndFallXpMultiplier;
 
             // Self-induced pressure and falls are not useful combat defense training.
             if (hit.m_hitType == HitData.HitType.Self
@@ -119,9 +119,9 @@ namespace PellaRen
                 return;
 
             ExtraSkillsConfig settings = BesRuntime.Settings;
-            float xpPerHpLost = settings != null ? settings.FortitudeXpPerHpLost.Value : 0.016f;
-            float maxXpPerHit = settings != null ? settings.FortitudeMaxXpPerHit.Value : 1.0f;
-            float elementalMultiplier = settings != null ? settings.FortitudeElementalXpMultiplier.Value : 0.5f;
+            float xpPerHpLost = settings != null ? settings.FortitudeXpPerHpLost.Value : ExtraSkillsConfig.DefaultFortitudeXpPerHpLost;
+            float maxXpPerHit = settings != null ? settings.FortitudeMaxXpPerHit.Value : ExtraSkillsConfig.DefaultFortitudeMaxXpPerHit;
+            float elementalMultiplier = settings != null ? settings.FortitudeElementalXpMultiplier.Value : ExtraSkillsConfig.DefaultFortitudeElementalXpMultiplier;
 
             float sourceMultiplier = GetSourceMultiplier(player, originalHit, settings);
             // At 0 (the default for self and fall damage), training stops before any damage maths

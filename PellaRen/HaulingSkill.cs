@@ -60,7 +60,7 @@ namespace PellaRen
 
             float skillLevel = SkillRuntime.GetLevel(player, Instance.SkillType, signed: true);
             ExtraSkillsConfig settings = BesRuntime.Settings;
-            float maxBonus = settings != null ? settings.HaulingCarryWeightBonusAt100.Value : 50f;
+            float maxBonus = settings != null ? settings.HaulingCarryWeightBonusAt100.Value : ExtraSkillsConfig.DefaultHaulingCarryWeightBonusAt100;
             float effect = BrivovelSkillSystem.GetSkillEffectMultiplier(Instance.SkillType);
 
             return (skillLevel / 100f) * Mathf.Max(0f, maxBonus) * effect;
@@ -77,7 +77,7 @@ namespace PellaRen
         private static float GetFallbackCarryWeight()
         {
             ExtraSkillsConfig settings = BesRuntime.Settings;
-            return Mathf.Max(1f, settings != null ? settings.HaulingFallbackMaxCarryWeight.Value : 300f);
+            return Mathf.Max(1f, settings != null ? settings.HaulingFallbackMaxCarryWeight.Value : ExtraSkillsConfig.DefaultHaulingFallbackMaxCarryWeight);
         }
 
         /// <summary>
@@ -199,7 +199,7 @@ namespace PellaRen
                 return;
 
             ExtraSkillsConfig settings = BesRuntime.Settings;
-            float teleportCutoff = Mathf.Max(0.1f, settings != null ? settings.HaulingTeleportDistanceCutoff.Value : 5f);
+            float teleportCutoff = Mathf.Max(0.1f, settings != null ? settings.HaulingTeleportDistanceCutoff.Value : ExtraSkillsConfig.DefaultHaulingTeleportDistanceCutoff);
             if (distance > teleportCutoff)
             {
                 // Teleport/loading spike: discard it.
@@ -233,15 +233,15 @@ namespace PellaRen
                 return;
 
             float weightRatio = GetCurrentWeight(player) / carryWeight;
-            float threshold = Mathf.Max(0.01f, settings != null ? settings.HaulingWeightRatioThreshold.Value : 0.75f);
+            float threshold = Mathf.Max(0.01f, settings != null ? settings.HaulingWeightRatioThreshold.Value : ExtraSkillsConfig.DefaultHaulingWeightRatioThreshold);
             if (weightRatio < threshold)
                 return;
 
-            float xpPerMeter = Mathf.Max(0f, settings != null ? settings.HaulingXpPerMeter.Value : 0.04f);
+            float xpPerMeter = Mathf.Max(0f, settings != null ? settings.HaulingXpPerMeter.Value : ExtraSkillsConfig.DefaultHaulingXpPerMeter);
             if (xpPerMeter <= 0f)
                 return;
 
-            float maxLoadMultiplier = Mathf.Max(1f, settings != null ? settings.HaulingMaxLoadXpMultiplier.Value : 2f);
+            float maxLoadMultiplier = Mathf.Max(1f, settings != null ? settings.HaulingMaxLoadXpMultiplier.Value : ExtraSkillsConfig.DefaultHaulingMaxLoadXpMultiplier);
             // Heavier loads earn more. Carrying 270 of 300 gives a ratio of 0.9, and 0.9 / 0.75 =
             // 1.2, clamped to 1..max (default 2).
             float loadMultiplier = Mathf.Clamp(weightRatio / threshold, 1f, maxLoadMultiplier);
@@ -250,7 +250,7 @@ namespace PellaRen
             // With the defaults, 5 m at 0.04 XP per metre with a 1.2 multiplier gives 0.24 XP.
             s_pendingXp += sampledDistance * xpPerMeter * loadMultiplier;
 
-            float awardDistance = Mathf.Max(0.1f, settings != null ? settings.HaulingAwardDistance.Value : 5f);
+            float awardDistance = Mathf.Max(0.1f, settings != null ? settings.HaulingAwardDistance.Value : ExtraSkillsConfig.DefaultHaulingAwardDistance);
             // XP is held until 5 m of qualifying distance builds up. Partial progress survives
             // pauses and light-load stretches; only a tracker reset clears it.
             if (s_qualifyingDistance < awardDistance)

@@ -25,7 +25,7 @@ namespace PellaRen
             // with 0.25 and a multiplier of 1 gives 1.15.
             float cappedSkillLevel = Mathf.Clamp(skillLevel, -100f, 100f);
             float configuredMultiplier = settings != null ? settings.MiningBonusMultiplier.Value : 1f;
-            float fullBonusFraction = settings != null ? settings.MiningPickaxeBonusAt100.Value : 0.25f;
+            float fullBonusFraction = settings != null ? settings.MiningPickaxeBonusAt100.Value : ExtraSkillsConfig.DefaultMiningPickaxeBonusAt100;
             float finalBonusFraction = (cappedSkillLevel / 100f)
                                      * Mathf.Max(0f, fullBonusFraction)
                                      * Mathf.Max(0f, configuredMultiplier);

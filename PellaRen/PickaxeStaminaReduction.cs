@@ -40,8 +40,8 @@ internal static class PickaxeStaminaReduction
         // Levels beyond ±100 clamp, so the reduction stops growing at 100.
         float signedFactor = Mathf.Clamp(level / 100f, -1f, 1f);
         float effectScale = settings != null ? settings.PickaxeStaminaReductionMultiplier.Value : 1f;
-        float maxReductionAt100 = settings != null ? settings.PickaxeMaxReductionAt100.Value : 0.25f;
-        float minCost = settings != null ? settings.PickaxeMinCostMultiplier.Value : 0.20f;
+        float maxReductionAt100 = settings != null ? settings.PickaxeMaxReductionAt100.Value : ExtraSkillsConfig.DefaultPickaxeMaxReductionAt100;
+        float minCost = settings != null ? settings.PickaxeMinCostMultiplier.Value : ExtraSkillsConfig.DefaultPickaxeMinCostMultiplier;
 
         float multiplier = 1f - (signedFactor * Mathf.Clamp01(maxReductionAt100) * Mathf.Max(0f, effectScale));
         // Positive levels never go below minCost (clamped to 0..1). Negative levels raise the cost

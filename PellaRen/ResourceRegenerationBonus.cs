@@ -77,9 +77,9 @@ namespace PellaRen
             s_nextRefreshAt = now + CacheSeconds;
             ExtraSkillsConfig settings = BesRuntime.Settings;
             // Each bonus falls back to 10% at level 100 while settings are not loaded.
-            float vitalityBonus = settings != null ? settings.VitalityHealthRegenBonusPercentAt100.Value : 10f;
-            float enduranceBonus = settings != null ? settings.EnduranceStaminaRegenBonusPercentAt100.Value : 10f;
-            float arcanaBonus = settings != null ? settings.ArcanaEitrRegenBonusPercentAt100.Value : 10f;
+            float vitalityBonus = settings != null ? settings.VitalityHealthRegenBonusPercentAt100.Value : ExtraSkillsConfig.DefaultVitalityHealthRegenBonusPercentAt100;
+            float enduranceBonus = settings != null ? settings.EnduranceStaminaRegenBonusPercentAt100.Value : ExtraSkillsConfig.DefaultEnduranceStaminaRegenBonusPercentAt100;
+            float arcanaBonus = settings != null ? settings.ArcanaEitrRegenBonusPercentAt100.Value : ExtraSkillsConfig.DefaultArcanaEitrRegenBonusPercentAt100;
 
             s_healthMultiplier = GetMultiplier(player, VitalityType, vitalityBonus);
             s_staminaMultiplier = GetMultiplier(player, EnduranceType, enduranceBonus);

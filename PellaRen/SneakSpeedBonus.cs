@@ -28,7 +28,7 @@ internal static class SneakSpeedBonus
         // Level is divided by 100 and clamped to -1..1, so a level of 50 with the default 0.20
         // bonus gives 1 + 0.20 * 0.5 = 1.10.
         float normalizedLevel = Mathf.Clamp(SkillRuntime.GetLevel(player, Skills.SkillType.Sneak, true) / 100f, -1f, 1f);
-        float bonusAt100 = settings?.SneakSpeedBonusAt100.Value ?? 0.20f;
+        float bonusAt100 = settings?.SneakSpeedBonusAt100.Value ?? ExtraSkillsConfig.DefaultSneakSpeedBonusAt100;
         // A negative bonus setting is treated as zero, and the floor of 0.25 stops a negative
         // level from slowing crouching below a quarter of the baseline.
         return Mathf.Max(0.25f, 1f + (Mathf.Max(0f, bonusAt100) * normalizedLevel));

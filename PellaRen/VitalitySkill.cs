@@ -19,7 +19,7 @@ namespace PellaRen
         {
             if (p == null || !BrivovelSkillSystem.IsSkillEnabled(Instance.SkillType)) return 0f;
             ExtraSkillsConfig config = BesRuntime.Settings;
-            float maxBonus = config != null ? config.VitalityHealthBonusAt100.Value : 10f;
+            float maxBonus = config != null ? config.VitalityHealthBonusAt100.Value : ExtraSkillsConfig.DefaultVitalityHealthBonusAt100;
             // The signed factor can be negative, which gives a negative bonus. Example: factor
             // 0.5, max 10, multiplier 1 gives +5 HP.
             return SkillRuntime.SignedFactor(p, Instance.SkillType) * maxBonus
@@ -32,8 +32,8 @@ namespace PellaRen
             ExtraSkillsConfig config = BesRuntime.Settings;
             // Example: food value 40 at 0.01 per point gives 0.4 XP. It is capped at 2 per meal by
             // default.
-            float xp = value * (config != null ? config.VitalityFoodXpPerHealth.Value : 0.01f);
-            xp = Mathf.Min(xp, config != null ? config.VitalityMaxFoodXpPerEat.Value : 2f);
+            float xp = value * (config != null ? config.VitalityFoodXpPerHealth.Value : ExtraSkillsConfig.DefaultVitalityFoodXpPerHealth);
+            xp = Mathf.Min(xp, config != null ? config.VitalityMaxFoodXpPerEat.Value : ExtraSkillsConfig.DefaultVitalityMaxFoodXpPerEat);
             SkillXpRouter.Raise(p, Instance.SkillType, xp, "Vitality food");
         }
 
@@ -70,12 +70,12 @@ namespace PellaRen
                 ExtraSkillsConfig config = BesRuntime.Settings;
                 float cooldown = config != null
                     ? config.VitalitySleepAwardCooldownSeconds.Value
-                    : 2f;
+                    : ExtraSkillsConfig.DefaultVitalitySleepAwardCooldownSeconds;
                 // One static timestamp, so the cooldown is shared by all calls in this process.
                 if (UnityEngine.Time.time - s_lastSleepAward < cooldown) return;
                 s_lastSleepAward = UnityEngine.Time.time;
                 SkillXpRouter.Raise(__instance, Instance.SkillType,
-                    config != null ? config.VitalitySleepXpPerWake.Value : 0.25f,
+                    config != null ? config.VitalitySleepXpPerWake.Value : ExtraSkillsConfig.DefaultVitalitySleepXpPerWake,
                     "Vitality sleep");
             }
         }

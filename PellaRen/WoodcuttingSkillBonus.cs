@@ -13,9 +13,9 @@ namespace PellaRen
             // Example: level 50, 0.25 at 100 and multiplier 1 give 1.125. Level -100 gives 0.75.
             // The result never falls below 0.05.
             float norm = Mathf.Clamp(skillLevel / 100f, -1f, 1f);
-            float a = cfg != null ? cfg.WoodcuttingBonusMultiplier.Value : 1f;
-            float p = cfg != null ? cfg.WoodcuttingChopBonusAt100.Value : 0.25f;
-            return Mathf.Max(0.05f, 1f + norm * Mathf.Max(0f, p) * Mathf.Max(0f, a));
+            float multiplier = cfg != null ? cfg.WoodcuttingBonusMultiplier.Value : 1f;
+            float bonusAt100 = cfg != null ? cfg.WoodcuttingChopBonusAt100.Value : ExtraSkillsConfig.DefaultWoodcuttingChopBonusAt100;
+            return Mathf.Max(0.05f, 1f + norm * Mathf.Max(0f, bonusAt100) * Mathf.Max(0f, multiplier));
         }
 
         private static void ApplyUnifiedWoodcuttingPipeline(HitData hit)
@@ -26,7 +26,7 @@ namespace PellaRen
             float skill = SkillHitUtil.GetPlayerSkillLevel(hit, Skills.SkillType.WoodCutting);
             float origChop = hit.m_damage.m_chop;
 
-            float minChop = cfg != null ? cfg.WoodcuttingMinChopToConsider.Value : 0.001f;
+            float minChop = cfg != null ? cfg.WoodcuttingMinChopToConsider.Value : ExtraSkillsConfig.DefaultWoodcuttingMinChopToConsider;
             // Chop at or below the threshold is not scaled, but it can still block virtual chop
             // below.
             bool hadChopDamage = origChop > Mathf.Max(0f, minChop);
@@ -45,7 +45,7 @@ namespace PellaRen
                 // conversion.
                 if ((cfg == null || cfg.WoodcuttingVirtualChopOnlyIfNoChopDamage.Value) && origChop > 0f) return;
 
-            float maxConvert = cfg != null ? cfg.WoodcuttingVirtualChopMaxConvertAt100.Value : 0.12f;
+            float maxConvert = cfg != null ? cfg.WoodcuttingVirtualChopMaxConvertAt100.Value : ExtraSkillsConfig.DefaultWoodcuttingVirtualChopMaxConvertAt100;
             float virtualMul = cfg != null ? cfg.WoodcuttingVirtualChopMultiplier.Value : 1f;
             // Example: level 100, 0.12 convert and multiplier 1 turn 50 slash into 6 extra chop.
             float factor = Mathf.Clamp01(skill / 100f) * Mathf.Max(0f, maxConvert) * Mathf.Max(0f, virtualMul);
