@@ -175,9 +175,9 @@ namespace PellaRen
                     PellaRen.Compatibility.OdinHorseCompat.BindingStatus,
                     PellaRen.Compatibility.ModPresenceCompat.IsWindstrideBowAnimationsActive,
                     PellaRen.Compatibility.NegativeSkillsCompat.IsActive,
-                    16050,
+                    PellaRen.Compatibility.RuneforgingCompat.SkillId,
                     PellaRen.Compatibility.SkillsReworkedCompat.BindingStatus,
-                    "0.4.6"));
+                    Launch.PluginVersion));
         }
 
         private static bool TryResolve(string raw, out Skills.SkillType type)

@@ -188,7 +188,7 @@ public class JsonLoader
             AddSkillsReworkedAlias(table, "skill_35846", "tag_skill_haulingskill_bal");
             // The fixed English text is used for every language, and only when the file has no
             // entry of its own.
-            if (PellaRen.Compatibility.DualMasteryCompat.IsActive && !table.ContainsKey("skill_874298")) table["skill_874298"] = "Dual Mastery";
+            if (PellaRen.Compatibility.DualMasteryCompat.IsActive && !table.ContainsKey("skill_874298")) table["skill_874298"] = PellaRen.Compatibility.DualMasteryCompat.DisplayName;
         }
     }
 

@@ -4,7 +4,7 @@ namespace PellaRen;
 
 [BepInPlugin(PluginGUID, PluginName, PluginVersion)]
 [BepInDependency("ExampleAuthorOne.SkillsReworked", BepInDependency.DependencyFlags.SoftDependency)]
-[BepInDependency("brivovel.beldevio.BrivovelDualMastery", BepInDependency.DependencyFlags.SoftDependency)]
+[BepInDependency(PellaRen.Compatibility.DualMasteryCompat.PluginGuid, BepInDependency.DependencyFlags.SoftDependency)]
 [BepInDependency("ExampleAuthorTwo.OdinHorse", BepInDependency.DependencyFlags.SoftDependency)]
 [BepInDependency("brivovel.beldevio.BrivovelNegativeSkills", BepInDependency.DependencyFlags.SoftDependency)]
 [BepInDependency("exampleauthorthree.mods.betterarchery", BepInDependency.DependencyFlags.SoftDependency)]
